@@ -43,7 +43,7 @@ namespace PriroTia
 
         public bool ClientConnected => Client != null && Client.Connected;
 
-        private readonly Harmony m_harmony = new Harmony(MOD_GUID);
+        private readonly HarmonyLib.Harmony m_harmony = new HarmonyLib.Harmony(MOD_GUID);
 
         internal bool Initialized { get; private set; }
         private bool m_shutdown;
