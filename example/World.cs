@@ -36,10 +36,11 @@ namespace Example
             return world;
         }
 
-        /// <summary>The session ends, then the game quits.</summary>
+        /// <summary>The session ends, if there still is one, then the game quits.</summary>
         public void Quit()
         {
-            GameHost.EndSession();
+            if (Server.Instance != null)
+                GameHost.EndSession();
             Engine.Quit();
         }
 
