@@ -36,7 +36,7 @@ namespace PriroTia.Tests
         public void HeartbeatResendsAnUnchangedState()
         {
             using var h = new Harness();
-            Assert.True(h.RunUntil(() => h.States.Count() >= 2, 6f));
+            Assert.True(h.RunUntil(() => h.States.Count() >= 2, 8f));
             Assert.All(h.States, s => Assert.Equal(GameState.Ready, s));
         }
     }

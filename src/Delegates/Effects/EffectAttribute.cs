@@ -3,8 +3,8 @@ using System;
 namespace PriroTia.Delegates.Effects
 {
     /// <summary>
-    /// Marks an effect class with its code. Seconds above zero make it timed; a request for one of
-    /// the conflicting codes waits while this effect runs, and this one waits while they run.
+    /// Marks an effect class with its code. Seconds above zero make it timed; a request for this
+    /// code waits while any of the conflicting codes runs.
     /// </summary>
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public sealed class EffectAttribute : Attribute
