@@ -19,7 +19,6 @@ namespace Example
         public PriroTiaMod Mod { get; private set; }
         public Player Local { get; private set; }
         public Player Other { get; private set; }
-        public Item Cod { get; private set; }
 
         /// <param name="hostHasMod">For a guest: whether the host answers the relay at all.</param>
         public static World Start(string configFolder, bool guest = false, bool hostHasMod = true)
@@ -99,8 +98,7 @@ namespace Example
             Item cod = s_catalogue[0].GetComponent<Item>();
             Item rod = new GameObject("Fishing Rod").AddComponent<Item>();
             rod.ID = 6;
-            Cod = Object.Instantiate(cod, new Vector3(0f, 0f, 6f), Quaternion.identity);
-            rod.gameObject.AddComponent<FishingRod>().Bait.ItemOnBait = Cod;
+            rod.gameObject.AddComponent<FishingRod>().Bait.ItemOnBait = Object.Instantiate(cod, new Vector3(0f, 0f, 6f), Quaternion.identity);
             Local.Holding.HeldItem = rod;
             Item pocketed = Object.Instantiate(cod, Vector3.zero, Quaternion.identity);
             pocketed.IsInInventory = true;
