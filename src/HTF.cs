@@ -519,7 +519,7 @@ namespace PriroTia
             }
             catch (Exception e)
             {
-                PriroTiaMod.Instance?.Logger.LogError($"[HTF] spawn of {prefab.name} failed: {e}");
+                PriroTiaMod.Instance?.Logger.LogError($"[HTF] spawn of {(prefab != null ? prefab.name : "null")} failed: {e}");
                 return null;
             }
         }

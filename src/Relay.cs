@@ -289,9 +289,9 @@ namespace PriroTia
                     break;
                 case Kind.ToHost:
                     if (!ClaimNonce(nonce)) break;
-                    // Falls back to the host's own player when the sender does not map to a
-                    // player, such as the host itself.
-                    var p = PlayerOf(sender) ?? HTF.LocalPlayer;
+                    // Falls back to the host's own player only when the sender is the host itself;
+                    // a client whose player is not found gets nothing.
+                    var p = PlayerOf(sender) ?? (sender != null && sender.ClientId == LocalClientId ? HTF.LocalPlayer : null);
                     if (p != null) RunHost(code, p, data);
                     break;
                 case Kind.ToAllViaHost:
