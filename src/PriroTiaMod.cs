@@ -11,10 +11,6 @@ namespace PriroTia
     [BepInPlugin(MOD_GUID, MOD_NAME, MOD_VERSION)]
     public class PriroTiaMod : BaseUnityPlugin
     {
-        public PriroTiaMod()
-        {
-        }
-
         public const string MOD_GUID = "EvveTix.PriroTia.HowToFish";
         public const string MOD_NAME = "PriroTia for How to Fish";
         public const string MOD_VERSION = "0.0.0";
