@@ -119,12 +119,7 @@ public static class MoveTuning
         if (!m_loggedBase)
         {
             m_loggedBase = true;
-            PriroTiaMod plugin = PriroTiaMod.Instance;
-            // The cast makes this a plain reference check.
-            if ((object)plugin != null)
-            {
-                plugin.Logger.LogInfo($"[MoveTuning] base walk={m_baseWalk} sprint={m_baseSprint} jump={m_baseJump} extraGravity={m_baseGravity}");
-            }
+            PriroTiaMod.Instance?.Logger.LogInfo($"[MoveTuning] base walk={m_baseWalk} sprint={m_baseSprint} jump={m_baseJump} extraGravity={m_baseGravity}");
         }
         return true;
     }
