@@ -79,7 +79,7 @@ namespace PriroTia
             // Ready but unfocused still lets Everyone-audience effects through in multiplayer,
             // since other players are still in the game.
             if (baseState == GameState.Ready)
-                return Application.isFocused ? true : everyoneEffect;
+                return Application.isFocused || everyoneEffect;
 
             // While dead or paused, only Everyone-audience effects in multiplayer can run.
             if (baseState == GameState.Dead || baseState == GameState.Paused)

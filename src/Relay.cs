@@ -119,7 +119,7 @@ namespace PriroTia
         {
             EnsureSerializer();
             // The host is its own host, so it skips the Ping round trip.
-            HostModState = HTF.IsHost ? HostMod.Present : Relay.HostMod.Unknown;
+            HostModState = HTF.IsHost ? HostMod.Present : HostMod.Unknown;
             HostVersionMatches = true;
 
             try
