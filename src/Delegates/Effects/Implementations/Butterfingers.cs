@@ -31,11 +31,11 @@ public class Butterfingers : Effect
 		var name = SafeName(held);
 
 		// Forward along the look camera, with a little lift.
-		var dropped = player.CamObject.forward * 12f + Vector3.up * 4f;
+		var velocity = player.CamObject.forward * 12f + Vector3.up * 4f;
 
 		// Launch velocity is 12 along the camera's forward plus 4 up; the third argument is a
 		// random vector of length up to 8.
-		held.Drop(true, dropped, UnityEngine.Random.insideUnitSphere * 8f);
+		held.Drop(true, velocity, UnityEngine.Random.insideUnitSphere * 8f);
 
 		Mod.ShowGameUiMessage($"Butterfingers! There goes the {name}.");
 		return new EffectResponse(request.id, EffectStatus.Success);
